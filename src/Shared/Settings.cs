@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CydeRex.Shared.Biz
+{
+  [JsonConverter(typeof(JsonStringEnumConverter<StoreType>))]
+  public enum StoreType
+  {
+    Store,
+    Hq,
+    ChainStore
+  }
+
+  public class LicenseInfo
+  {
+    public StoreType StoreType { get; set; }
+  }
+
+  /// <summary>
+  /// Settings from DwLoad.json beside the executable.
+  /// </summary>
+  public static class Settings
+  {
+    /// <summary>
+    /// The install type.
+    /// </summary>
+    public static LicenseInfo Licensing
+    {
+      get { return Read<LicenseInfo>(); }
+    }
+
+    public static T Read<T>()
+    {
+      return JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "DwLoad.json")));
+    }
+  }
+}
