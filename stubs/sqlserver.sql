@@ -6,29 +6,22 @@ CREATE SCHEMA hq;
 CREATE SCHEMA main;
 SET search_path = store;
 
-CREATE TABLE AllowanceBatchDetail (BatchId int, ProductId int, AllowanceAmount numeric(9,2));
-CREATE TABLE AllowanceBatchHeader (BatchId int, Description varchar, StartDate timestamp, EndDate timestamp);
-CREATE TABLE BatchDescriptionMaster (BatchDescriptionId int, Description varchar);
-CREATE TABLE Brand (BrandId int, BrandName varchar);
-CREATE TABLE CategoryClass (CategoryClassId int, Description varchar);
-CREATE TABLE CostAdjustmentTypeMaster (CostAdjustmentTypeId int, Description varchar);
-CREATE TABLE DefaultMarkup (DepartmentId int, MarkupPercent numeric(9,2));
-CREATE TABLE Department (DepartmentId int, MajorDepartmentId int, CategoryClassId int, Description varchar);
-CREATE TABLE MultistoreSupplier (SupplierId int, StoreId int);
-CREATE TABLE Product (ProductId int, BrandId int, DepartmentId int, ProductTypeId int, Description varchar, Size varchar);
-CREATE TABLE ProductBatchDetail (BatchId int, ProductId int, Price numeric(9,2));
+-- The source tables that DwLoad's queries read: a plain shape where a query takes all columns.
+DO $$
+DECLARE t text;
+BEGIN
+  FOREACH t IN ARRAY '{AllowanceBatchDetail, AllowanceBatchHeader, BatchDescriptionMaster, Brand, CategoryClass,
+    CostAdjustmentTypeMaster, DefaultMarkup, Department, MultistoreSupplier, Product, ProductBatchDetail, ProductBatchStore,
+    ProductBatchType, ProductCostAdjustment, ProductMarkup, ProductSign, ProductStatus, ProductXref, SupplierProduct,
+    ProductStore, Register4680, MajorDepartment, ProductType}'::text[] LOOP
+    EXECUTE format('CREATE TABLE %s (%sId int, Description varchar, Amount numeric(9,2), LastChangeTime timestamp)', t, t);
+  END LOOP;
+END $$;
 CREATE TABLE ProductBatchHeader (BatchId int, StoreId int, ProductBatchTypeId int, StartDate timestamp, EndDate timestamp,
   Description varchar, Sent boolean, DateSent timestamp, ShowInProcessItemUpdates boolean, IsReadOnly boolean,
   DateSentToRCP timestamp, ReleasedTime timestamp, CreateTime timestamp, LastChangeTime timestamp, AutoApplyOnTime timestamp,
   AutoApplyOnSentTime timestamp, AutoApplyOffTime timestamp, AutoApplyOffSentTime timestamp, RowVersion int);
-CREATE TABLE ProductBatchStore (BatchId int, StoreId int);
-CREATE TABLE ProductBatchType (ProductBatchTypeId int, Description varchar);
-CREATE TABLE ProductCostAdjustment (ProductId int, CostAdjustmentTypeId int, Amount numeric(9,2), StartDate timestamp);
-CREATE TABLE ProductMarkup (ProductId int, MarkupPercent numeric(9,2));
 CREATE TABLE ProductPrice (ProductId int, StoreId int, PriceType char(1), Price numeric(9,2), StartDate timestamp);
-CREATE TABLE ProductSign (ProductId int, SignText varchar);
-CREATE TABLE ProductStatus (ProductStatusId int, Description varchar);
-CREATE TABLE ProductXref (XrefCode varchar, ProductId int);
 CREATE TABLE Supplier (SupplierId int, SupplierName varchar, SupplierAddress1 varchar, SupplierAddress2 varchar,
   SupplierCity varchar, SupplierState varchar, SupplierZip varchar, SupplierPhone varchar, SupplierFax varchar,
   SupplierModem varchar, SupplierContact varchar, OrderSendProgram varchar, SupplierPhone2 varchar, SupplierPhone3 varchar,
@@ -37,11 +30,6 @@ CREATE TABLE Supplier (SupplierId int, SupplierName varchar, SupplierAddress1 va
   InvoiceToleranceValue numeric(9,2), InvoiceTolerancePercent numeric(9,2), InvoiceToleranceType int, DunsId varchar,
   SupplierShortName varchar, AllowAdjustCostDuringReceiving boolean, AllowAdjustCostDuringReconciliation boolean,
   LastChangeTime timestamp);
-CREATE TABLE SupplierProduct (SupplierId int, ProductId int, OrderCode varchar, CaseCost numeric(9,2));
-CREATE TABLE ProductStore (ProductId int, StoreId int, ProductStatusId int);
-CREATE TABLE Register4680 (ProductId int, ItemCode varchar);
-CREATE TABLE MajorDepartment (MajorDepartmentId int, Description varchar);
-CREATE TABLE ProductType (ProductTypeId int, Description varchar);
 
 -- Each source table gets its twin in hq and a raw_ staging table in store, and a few rows made from its
 -- column types: 1 to 3 in store, 101 to 103 in hq.

@@ -47,7 +47,7 @@ namespace CydeRex.Tests
       Process first = Start("Store");
       for (int i = 0; i < 200 && !Directory.Exists(loadPath); i++)
         Thread.Sleep(100);
-      (int exitCode, string output) second = Run(Start("Store"));
+      var second = Run(Start("Store"));
       Assert.False(first.HasExited);
       Assert.Equal(0, second.exitCode);
       Assert.Contains("another instance", second.output);
@@ -74,7 +74,7 @@ namespace CydeRex.Tests
     [Fact]
     public void ChainStoreRunIsRefusedBeforeAnyWork()
     {
-      (int exitCode, string output) run = Run(Start("ChainStore"));
+      var run = Run(Start("ChainStore"));
       Assert.Equal(0, run.exitCode);
       Assert.Contains("Not allowed for InstallType 'ChainStore", run.output);
       Assert.False(Directory.Exists(loadPath));
@@ -85,7 +85,7 @@ namespace CydeRex.Tests
     public void MissingLoadPathEndsTheRun()
     {
       Sql("DELETE FROM store.dw_param WHERE param_name = 'load_path'");
-      (int exitCode, string output) run = Run(Start("Store"));
+      var run = Run(Start("Store"));
       Assert.NotEqual(0, run.exitCode);
       Assert.Contains("no record found in dw_param for param_name=load_path", run.output);
     }
