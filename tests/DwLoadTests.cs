@@ -94,16 +94,8 @@ namespace CydeRex.Tests
     public void FailedExportEndsTheRunBeforeAnyImport()
     {
       Sql("INSERT INTO store.raw_brand TABLE store.brand");
-      Sql("ALTER TABLE store.allowancebatchdetail RENAME TO allowancebatchdetail_gone");
-      (int exitCode, string output) run;
-      try
-      {
-        run = Run(Start("Store"));
-      }
-      finally
-      {
-        Sql("ALTER TABLE store.allowancebatchdetail_gone RENAME TO allowancebatchdetail");
-      }
+      var run = RunWhile("ALTER TABLE store.allowancebatchdetail RENAME TO allowancebatchdetail_gone",
+        "ALTER TABLE store.allowancebatchdetail_gone RENAME TO allowancebatchdetail");
       Assert.NotEqual(0, run.exitCode);
       Assert.Contains("BCP failed", run.output);
       Assert.Equal(3L, Sql("SELECT count(*) FROM store.raw_brand"));
@@ -112,16 +104,8 @@ namespace CydeRex.Tests
     [Fact]
     public void FailedProcedureEndsTheRunWithoutStatusCode()
     {
-      Sql("CREATE TABLE store.department_saved AS TABLE store.department; TRUNCATE store.department");
-      (int exitCode, string output) run;
-      try
-      {
-        run = Run(Start("Store"));
-      }
-      finally
-      {
-        Sql("INSERT INTO store.department TABLE store.department_saved; DROP TABLE store.department_saved");
-      }
+      var run = RunWhile("CREATE TABLE store.department_saved AS TABLE store.department; TRUNCATE store.department",
+        "INSERT INTO store.department TABLE store.department_saved; DROP TABLE store.department_saved");
       Assert.NotEqual(0, run.exitCode);
       Assert.Contains("SqlException", run.output);
       Assert.Contains("raw_department is empty", run.output);
@@ -132,6 +116,22 @@ namespace CydeRex.Tests
     {
       File.WriteAllText(settingsPath, settings.Replace("\"StoreType\": \"Store\"", "\"StoreType\": \"" + storeType + "\""));
       return Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DwLoad")) { RedirectStandardOutput = true });
+    }
+
+    /// <summary>
+    /// Runs a Store install while the databases are changed by setUp, then undoes it with restore.
+    /// </summary>
+    private (int exitCode, string output) RunWhile(string setUp, string restore)
+    {
+      Sql(setUp);
+      try
+      {
+        return Run(Start("Store"));
+      }
+      finally
+      {
+        Sql(restore);
+      }
     }
 
     private static (int exitCode, string output) Run(Process p)
