@@ -28,15 +28,14 @@ namespace CydeRex.Tests
       loadPathRow = (string)Sql("SELECT param_value FROM store.dw_param WHERE param_name = 'load_path'");
       loadPath = Path.Combine(tempPath, "load");
       Sql("UPDATE store.dw_param SET param_value = $1 WHERE param_name = 'load_path'", loadPath);
+      EmptyLoadTables();
     }
 
     public void Dispose()
     {
       File.WriteAllText(settingsPath, settings);
       Sql("INSERT INTO store.dw_param VALUES ('load_path', $1) ON CONFLICT (param_name) DO UPDATE SET param_value = $1", loadPathRow);
-      Sql("DELETE FROM store.statuscode");
-      foreach (string table in (string[])Sql("SELECT array_agg(table_name::text) FROM information_schema.tables WHERE table_schema = 'store' AND table_name ~ '^(raw|dim)_'"))
-        Sql("TRUNCATE store." + table);
+      EmptyLoadTables();
       if (Directory.Exists(tempPath))
         Directory.Delete(tempPath, true);
     }
@@ -110,6 +109,16 @@ namespace CydeRex.Tests
       Assert.Contains("SqlException", run.output);
       Assert.Contains("raw_department is empty", run.output);
       Assert.Equal(0L, Sql("SELECT count(*) FROM store.statuscode"));
+    }
+
+    /// <summary>
+    /// Empties the status codes and the raw_ and dim_ tables, as stubs/start makes them.
+    /// </summary>
+    private static void EmptyLoadTables()
+    {
+      Sql("DELETE FROM store.statuscode");
+      foreach (string table in (string[])Sql("SELECT array_agg(table_name::text) FROM information_schema.tables WHERE table_schema = 'store' AND table_name ~ '^(raw|dim)_'"))
+        Sql("TRUNCATE store." + table);
     }
 
     private Process Start(string storeType)
