@@ -1,4 +1,5 @@
 using CydeRex.Shared.Biz;
+using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 
@@ -22,12 +23,14 @@ namespace CTS.Data
 
   public static class DataController
   {
+    private static readonly Lazy<ConnectionProfile> connectionProfile = new Lazy<ConnectionProfile>(Settings.Read<ConnectionProfile>);
+
     /// <summary>
-    /// The connections Main, Store, Hq and Dw from the settings file.
+    /// The connections Main, Store, Hq and Dw from the settings file, read once.
     /// </summary>
     public static ConnectionProfile ConnectionProfile
     {
-      get { return Settings.Read<ConnectionProfile>(); }
+      get { return connectionProfile.Value; }
     }
   }
 

@@ -23,12 +23,14 @@ namespace CydeRex.Shared.Biz
   /// </summary>
   public static class Settings
   {
+    private static readonly Lazy<LicenseInfo> licensing = new Lazy<LicenseInfo>(Read<LicenseInfo>);
+
     /// <summary>
-    /// The install type.
+    /// The install type, read once.
     /// </summary>
     public static LicenseInfo Licensing
     {
-      get { return Read<LicenseInfo>(); }
+      get { return licensing.Value; }
     }
 
     public static T Read<T>()
