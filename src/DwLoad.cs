@@ -137,7 +137,7 @@ namespace CydeRex
         // %db% becomes the source catalog name, so every query uses a three-part name no matter
         // which database the bcp login opens by default.
         string query = datasource.Sql.Replace("%db%",csb.InitialCatalog);
-        Process p = new Process();
+        using Process p = new Process();
         ProcessStartInfo psi = new ProcessStartInfo(BCP_PROGRAM);
         // queryout with -c writes character-mode rows to <dwPath>\<DestTable>.dat. The import and
         // zip steps find each file by rebuilding this same name from DestTable.
@@ -165,6 +165,7 @@ namespace CydeRex
 
         // Read stdout. This has to happen before WaitForExit() in case the buffer fills up.
         string stdout = p.StandardOutput.ReadToEnd();
+        p.StandardOutput.Dispose();
 
         p.WaitForExit();
 
@@ -228,7 +229,7 @@ namespace CydeRex
           // Without it, reruns would add duplicates.
           dwCn.Execute(string.Format("TRUNCATE TABLE {0}", datasource.DestTable));
 
-          Process p = new Process();
+          using Process p = new Process();
           var psi = new ProcessStartInfo(BCP_PROGRAM);
           // "catalog..table" resolves to the login's default schema. IN loads the .dat file that
           // ExportRawData wrote under the same table name.
@@ -260,6 +261,7 @@ namespace CydeRex
 
           // Read stdout. This has to happen before WaitForExit() in case the buffer fills up.
           string stdout = p.StandardOutput.ReadToEnd();
+          p.StandardOutput.Dispose();
 
           p.WaitForExit();
 
