@@ -138,7 +138,6 @@ namespace CydeRex
         // which database the bcp login opens by default.
         string query = datasource.Sql.Replace("%db%",csb.InitialCatalog);
         using Process p = new Process();
-        ProcessStartInfo psi = new ProcessStartInfo(BCP_PROGRAM);
         // queryout with -c writes character-mode rows to <dwPath>\<DestTable>.dat. The import and
         // zip steps find each file by rebuilding this same name from DestTable.
         string cmdLine = string.Format("\"{0}\" QUERYOUT {1}.dat -t {2} -c -S {3} -U {4} -P {5} "
@@ -161,7 +160,7 @@ namespace CydeRex
           CreateNoWindow = false
         };
 
-        bool started = p.Start();
+        p.Start();
 
         // Read stdout. This has to happen before WaitForExit() in case the buffer fills up.
         string stdout = p.StandardOutput.ReadToEnd();
@@ -230,7 +229,6 @@ namespace CydeRex
           dwCn.Execute(string.Format("TRUNCATE TABLE {0}", datasource.DestTable));
 
           using Process p = new Process();
-          var psi = new ProcessStartInfo(BCP_PROGRAM);
           // "catalog..table" resolves to the login's default schema. IN loads the .dat file that
           // ExportRawData wrote under the same table name.
           string cmdLine = string.Format("{0}..{1} IN {2}.dat -t {3} -c -S {4} -U {5} -P {6} "
@@ -257,7 +255,7 @@ namespace CydeRex
             CreateNoWindow = false
           };
 
-          bool started = p.Start();
+          p.Start();
 
           // Read stdout. This has to happen before WaitForExit() in case the buffer fills up.
           string stdout = p.StandardOutput.ReadToEnd();
