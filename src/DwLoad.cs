@@ -119,11 +119,11 @@ namespace CydeRex
       else
         connName = "Store";
 
-      var pi = DataController.ConnectionProfile.Connections[connName].ConnectString;
+      var connectString = DataController.ConnectionProfile.Connections[connName].ConnectString;
       SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder()
       {
         PersistSecurityInfo = true,
-        ConnectionString = pi
+        ConnectionString = connectString
       };
 
       Stopwatch sw = new Stopwatch();
@@ -208,11 +208,11 @@ namespace CydeRex
 
     static bool ImportRawData(string dwPath, List<LoadDataSource> sources)
     {
-      var pi = DataController.ConnectionProfile.Connections["Dw"].ConnectString;
+      var connectString = DataController.ConnectionProfile.Connections["Dw"].ConnectString;
       SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder()
       {
         PersistSecurityInfo = true,
-        ConnectionString = pi
+        ConnectionString = connectString
       };
 
       Stopwatch sw = new Stopwatch();
